@@ -54,45 +54,54 @@ namespace TorviTec.GpuLab
 
         public static TelemetrySample Read(int gpuIndex = 0)
         {
-            try
+            // Any failure, including the map not existing, yields null instead of a reading.
+            try { return Parse(ReadBlock(), gpuIndex); }
+            catch (Exception) { return null; }
+        }
+
+        /// <summary>The whole shared-memory block; throws when Afterburner is not open.</summary>
+        internal static byte[] ReadBlock()
+        {
+            using (var mem = MemoryMappedFile.OpenExisting(MapName, MemoryMappedFileRights.Read))
+            using (var stream = mem.CreateViewStream(0, 0, MemoryMappedFileAccess.Read))
             {
-                // Any failure, including the map not existing, yields null instead of a reading.
-                using (var mem = MemoryMappedFile.OpenExisting(MapName, MemoryMappedFileRights.Read))
-                using (var stream = mem.CreateViewStream(0, 0, MemoryMappedFileAccess.Read))
+                var buffer = new byte[stream.Length];
+                int read = 0;
+                // Read may return fewer bytes than asked, so it loops until the buffer fills
+                // or the stream ends.
+                while (read < buffer.Length)
                 {
-                    var buffer = new byte[stream.Length];
-                    int read = 0;
-                    // Read may return fewer bytes than asked, so it loops until the buffer fills
-                    // or the stream ends.
-                    while (read < buffer.Length)
-                    {
-                        int n = stream.Read(buffer, read, buffer.Length - read);
-                        if (n <= 0) break;
-                        read += n;
-                    }
-                    return Parse(buffer, gpuIndex);
+                    int n = stream.Read(buffer, read, buffer.Length - read);
+                    if (n <= 0) break;
+                    read += n;
                 }
-            }
-            catch (Exception)
-            {
-                return null;
+                return buffer;
             }
         }
 
         public static TelemetrySample Parse(byte[] mem, int gpuIndex)
         {
+            var sample = new TelemetrySample { Time = DateTime.Now };
+            return Walk(mem, gpuIndex, (name, units, data) => Assign(sample, name, units, data)) ? sample : null;
+        }
+
+        /// <summary>
+        /// Hands each entry that passes the GPU filter to each; false when the block is not a
+        /// valid Afterburner block.
+        /// </summary>
+        internal static bool Walk(byte[] mem, int gpuIndex, Action<string, string, float> each)
+        {
             // The header fields read below lie within the first 20 bytes.
-            if (mem == null || mem.Length < 32) return null;
-            if (BitConverter.ToUInt32(mem, 0) != Signature) return null;
+            if (mem == null || mem.Length < 32) return false;
+            if (BitConverter.ToUInt32(mem, 0) != Signature) return false;
 
             int headerSize = BitConverter.ToInt32(mem, 8);
             int entrySize = BitConverter.ToInt32(mem, 16);
             int entries = BitConverter.ToInt32(mem, 12);
             // entrySize must reach the data field at 0x514, and the entry count is capped at
             // 0x1000 to bound the loop.
-            if (headerSize <= 0 || entrySize < 0x524 || entries < 0 || entries > 0x1000) return null;
+            if (headerSize <= 0 || entrySize < 0x524 || entries < 0 || entries > 0x1000) return false;
 
-            var sample = new TelemetrySample { Time = DateTime.Now };
             for (int i = 0; i < entries; i++)
             {
                 // With a 40-byte header and 0x52C-byte entries, entry 2 starts at 40 + 2 × 1324 =
@@ -116,9 +125,9 @@ namespace TorviTec.GpuLab
                 // stored.
                 if (float.IsNaN(data) || data >= float.MaxValue / 2) continue;
 
-                Assign(sample, name, units, data);
+                each(name, units, data);
             }
-            return sample;
+            return true;
         }
 
         static bool IsGpuMetric(string name)
@@ -183,6 +192,25 @@ namespace TorviTec.GpuLab
                 BitConverter.GetBytes(entries[i].Item4).CopyTo(buffer, o + 0x514 + 16);
             }
             return buffer;
+        }
+    }
+
+    /// <summary>CPU fan speeds, from the same Afterburner shared memory.</summary>
+    public static class CpuFanReader
+    {
+        /// <summary>Null when Afterburner is not open or lists no CPU fan.</summary>
+        public static double[] Read()
+        {
+            try { return Parse(AfterburnerReader.ReadBlock()); }
+            catch (Exception) { return null; }
+        }
+
+        public static double[] Parse(byte[] mem)
+        {
+            var fans = new List<double>();
+            // CPU entries pass the GPU filter whatever the index.
+            AfterburnerReader.Walk(mem, 0, (name, units, v) => { if (name.StartsWith("cpu") && name.Contains("fan")) fans.Add(v); });
+            return fans.Count > 0 ? fans.ToArray() : null;
         }
     }
 

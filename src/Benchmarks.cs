@@ -4,6 +4,9 @@ using System.Globalization;
 
 namespace TorviTec.GpuLab
 {
+    /// <summary>Load chosen on the workbench: low or maximum quality.</summary>
+    public enum LoadLevel { Leve, Pesado }
+
     /// <summary>
     /// Id uses the same values as Component.Id in Catalog ("furmark", "heaven", ...), which pairs a
     /// benchmark with its tool.
@@ -19,6 +22,15 @@ namespace TorviTec.GpuLab
         public bool NeedsLicense;
         // Construída a partir da resolução e da carga escolhidas na tela.
         public Func<int, int, LoadLevel, int, string> Arguments;
+        /// <summary>When the runner first places the tool's window; unset, as soon as it may.</summary>
+        public Movement ArgsMovement;
+        /// <summary>The tool also loads the CPU, so the stage records the CPU fans.</summary>
+        public bool HasCpu;
+    }
+
+    public struct Movement
+    {
+        public double FocusAfterSeconds;
     }
 
     public static class Benchmarks

@@ -3,6 +3,9 @@ using System.IO;
 
 namespace TorviTec.GpuLab
 {
+    /// <summary>How the vendor ships the tool: a setup, a zip holding a setup, or an .msi.</summary>
+    public enum PackageKind { Exe, ZipWithExe, Msi }
+
     /// <summary>
     /// A downloadable tool plus the hints used to find it once installed. Normally only one of
     /// Sha256/Sha512 is filled; Heaven has only Sha512.
@@ -20,6 +23,11 @@ namespace TorviTec.GpuLab
         public string Sha512;
         public long ApproxBytes;
         public PackageKind Kind;
+        /// <summary>
+        /// The exact silent switch the vendor's .exe setup takes. Empty where the download is the
+        /// program itself (GPU-Z) or an .msi (msiexec has its own).
+        /// </summary>
+        public string SilentArg;
         /// <summary>
         /// Wildcard pattern for the installer inside the archive. It is only filled for ZipWithExe
         /// packages.
@@ -76,6 +84,7 @@ namespace TorviTec.GpuLab
                     FileName = "MSIAfterburnerSetup466Build16757.zip",
                     Sha256 = "348E9690A638D84E30E32E9C7C2DD7AAD9FD82D71ECED1942C04C4C5620B0E1E",
                     ApproxBytes = 54525952, Kind = PackageKind.ZipWithExe,
+                    SilentArg = "/S",
                     InnerInstallerPattern = "MSIAfterburnerSetup*.exe",
                     ManualPage = "https://www.msi.com/Landing/afterburner/graphics-cards",
                     RegistryNames = new[] { "MSI Afterburner" },
@@ -91,6 +100,7 @@ namespace TorviTec.GpuLab
                     FileName = "FurMark_2.10.2_Win64_Setup.exe",
                     Sha256 = "88C07E0C674676BB486D3D46D73605925983B3AFA8F292A2D9707AD919A3EA9B",
                     ApproxBytes = 35651584, Kind = PackageKind.Exe,
+                    SilentArg = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-",
                     ManualPage = "https://www.geeks3d.com/furmark/downloads/",
                     RegistryNames = new[] { "FurMark 2", "FurMark2" },
                     DefaultFolders = new[] { "Geeks3D\\FurMark2_x64", "FurMark2_x64" },
@@ -106,6 +116,7 @@ namespace TorviTec.GpuLab
                     Sha512 = "ABADDAB621C71CCC43E907D0D6BE957C87769C1C6F958E8C01E1EAAED6E2831DB" +
                              "81AFF9A95A017ED663D4B769C8CB077E390A4E189E33290129FDCABE4F06936",
                     ApproxBytes = 251658240, Kind = PackageKind.Exe,
+                    SilentArg = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-",
                     ManualPage = "https://benchmark.unigine.com/heaven",
                     RegistryNames = new[] { "Heaven Benchmark" },
                     DefaultFolders = new[] { "Unigine\\Heaven Benchmark 4.0" },
@@ -120,6 +131,7 @@ namespace TorviTec.GpuLab
                     FileName = "Unigine_Valley-1.0.exe",
                     Sha256 = "312B2A4363DA3E7E4401AB97A3329D656CB0C00A9AE4E84B189653676C5EED75",
                     ApproxBytes = 429916160, Kind = PackageKind.Exe,
+                    SilentArg = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-",
                     ManualPage = "https://benchmark.unigine.com/valley",
                     RegistryNames = new[] { "Valley Benchmark" },
                     DefaultFolders = new[] { "Unigine\\Valley Benchmark 1.0" },
@@ -134,6 +146,7 @@ namespace TorviTec.GpuLab
                     FileName = "Unigine_Superposition-1.1.exe",
                     Sha256 = "DE5DBF4F7AD284B709C5DB318DBEDC1B025A41E50326595A444EE9CBD4A17182",
                     ApproxBytes = 1363148800, Kind = PackageKind.Exe,
+                    SilentArg = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-",
                     ManualPage = "https://benchmark.unigine.com/superposition",
                     RegistryNames = new[] { "Superposition Benchmark" },
                     DefaultFolders = new[] { "Unigine\\Superposition Benchmark" },

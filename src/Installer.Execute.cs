@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -48,6 +51,27 @@ namespace TorviTec.GpuLab
             {
                 await Task.Run(new Action(proc.WaitForExit), ct);
                 return proc.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// Takes the setup that <see cref="Component.InnerInstallerPattern"/> names out of a
+        /// ZipWithExe package, into a folder of the same name beside it.
+        /// </summary>
+        public string ExtractInner(Component c, string zip)
+        {
+            var pattern = new Regex("^" + Regex.Escape(c.InnerInstallerPattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
+            using (var archive = ZipFile.OpenRead(zip))
+            {
+                // Only the entry's own name is used, so no path inside the zip leaves the folder.
+                var entry = archive.Entries.FirstOrDefault(e => pattern.IsMatch(e.Name));
+                if (entry == null)
+                    throw new InvalidOperationException("O pacote " + Path.GetFileName(zip) + " não contém o instalador esperado (" + c.InnerInstallerPattern + ").");
+                string target = Path.Combine(Path.ChangeExtension(zip, null), entry.Name);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                entry.ExtractToFile(target, true);
+                Log("[" + c.Name + "] Instalador " + entry.Name + " extraído do pacote.");
+                return target;
             }
         }
     }

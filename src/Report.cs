@@ -97,7 +97,7 @@ namespace TorviTec.GpuLab
             return new string(s.Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '-').ToArray());
         }
 
-        static string Duration(double seconds)
+        public static string Duration(double seconds)
         {
             // Negative spans show as zero. Past one hour the seconds are dropped: 3725 s gives
             // "1h02min" and 95 s gives "1min35s".

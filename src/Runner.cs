@@ -27,7 +27,12 @@ namespace TorviTec.GpuLab
         public event Action<double> Progress = delegate { };
 
         /// <summary>Fonte de telemetria externa (AfterBurner). Opcional.</summary>
-        public Func<TelemetrySample> SensorSource = () => AfterburnerReader.Read(0);
+        public Func<TelemetrySample> SensorSource;
+
+        /// <summary>By default the sensors of the card the session chose (SessionConfig.GpuIndex).</summary>
+        public Runner() { SensorSource = () => AfterburnerReader.Read(gpuIndex); }
+
+        private int gpuIndex;
 
         /// <summary>Gerencia janelas (desligar em testes manuais).</summary>
         public bool ManageWindows = true;
@@ -47,6 +52,7 @@ namespace TorviTec.GpuLab
             var size = PrepareLayout(cfg);
             var result = new SessionResult { Config = cfg, Start = DateTime.Now };
             elapsedTotal = 0;
+            gpuIndex = cfg.GpuIndex;
 
             for (int cycle = 1; cycle <= cfg.Cycles; cycle++)
                 foreach (var plan in cfg.Stages)
@@ -84,16 +90,26 @@ namespace TorviTec.GpuLab
         {
             var sta = new StageResult { Cycle = cycle, Name = plan.Spec.Name,
                 PlannedSeconds = plan.Seconds };
+            if (plan.Executable == null)
+            {
+                // Not installed: recorded and skipped, nothing is started.
+                sta.Status = StageStatus.NaoEncontrado;
+                Log(plan.Spec.Name + ": programa não encontrado, etapa ignorada.");
+                result.Stages.Add(sta);
+                return sta;
+            }
             Process p;
             try
             {
-                p = StressRunner.Launch(plan.Spec, cfg.GpuIndex, cfg.Load, size.Width, size.Height);
+                p = StressRunner.Launch(plan, cfg.Load, size.Width, size.Height);
+                sta.Executable = p.StartInfo.FileName;
+                sta.Arguments = p.StartInfo.Arguments;
             }
             catch (Exception ex)
             {
                 // A launch failure is recorded and the session moves on to the next stage.
                 // ActualSeconds stays 0, so progress does not advance.
-                sta.Status = StageStatus.ErroExecucao;
+                sta.Status = StageStatus.Erro;
                 sta.Detail = ex.Message;
                 Log("ERRO ao iniciar " + plan.Spec.Name + ": " + ex.Message);
                 result.Stages.Add(sta);
@@ -109,6 +125,7 @@ namespace TorviTec.GpuLab
             double moveAt = Math.Min(Math.Max(1, plan.Spec.ArgsMovement.FocusAfterSeconds),
                                      Math.Max(1, plan.Seconds / 3.0));
             double maxTemp = 0;
+            bool hot = false;
 
             for (int s = 0; s < plan.Seconds; s++)
             {
@@ -123,6 +140,13 @@ namespace TorviTec.GpuLab
                     if (sample.Temperature.HasValue && sample.Temperature.Value > maxTemp)
                         maxTemp = sample.Temperature.Value;
                     Sample(sample);
+                    // At the limit the stage stops at once.
+                    if (sample.Temperature >= cfg.TempLimit)
+                    {
+                        hot = true;
+                        Log(plan.Spec.Name + ": " + TelemetrySample.F(sample.Temperature, " °C") + ", limite atingido; etapa parada.");
+                        break;
+                    }
                 }
 
                 if (!placed && sw.Elapsed.TotalSeconds >= moveAt)
@@ -148,7 +172,7 @@ namespace TorviTec.GpuLab
             // itself.
             bool exited = p.HasExited;
             // Encerramento limpo
-            try { if (plan.Spec.Exe != null) StressRunner.CloseClean(plan.Spec, p); } catch { }
+            try { if (plan.Executable != null) StressRunner.CloseClean(plan.Spec, p); } catch { }
             bool cancelled = ct.IsCancellationRequested;
             bool skipped = skipRequested;
             // Cleared here so a skip ends only the current stage.
@@ -160,12 +184,16 @@ namespace TorviTec.GpuLab
             sta.End = DateTime.Now;
             // A maximum of 0 means no positive reading arrived, so it is reported as null.
             sta.MaxTemp = maxTemp > 0 ? (double?)maxTemp : null;
-            // The stage is Parado only when the tool exited on its own with more than a second
-            // left. Example: a 600 s plan that exits at 598 s is Parado, and one that exits at 599
-            // s is Concluido.
-            sta.Status = cancelled ? StageStatus.Interrompido :
+            if (exited) sta.ExitCode = SafeExitCode(p);
+            // The stage is FechouAntes only when the tool exited on its own with more than a
+            // second left. Example: a 600 s plan that exits at 598 s is FechouAntes, and one that
+            // exits at 599 s is Concluido.
+            sta.Status = cancelled ? StageStatus.Interrompido : hot ? StageStatus.Temperatura :
+                         skipped ? StageStatus.Pulado :
                          (exited && !skipped && (int)Math.Round(sw.Elapsed.TotalSeconds) < plan.Seconds - 1)
-                         ? StageStatus.Parado : StageStatus.Concluido;
+                         ? StageStatus.FechouAntes : StageStatus.Concluido;
+            if (sta.Status == StageStatus.FechouAntes)
+                sta.Detail = "Código de saída " + ExitText(sta.ExitCode);
             if (!cancelled)
                 Log(plan.Spec.Name + " concluído em " + sta.Duration);
             result.Stages.Add(sta);
@@ -341,12 +369,37 @@ namespace TorviTec.GpuLab
         {
             try { return p.ExitCode; } catch { return null; }
         }
+    }
 
-        private void Close(Process p)
+    /// <summary>Starts and ends the stress tools.</summary>
+    public static class StressRunner
+    {
+        /// <summary>
+        /// Starts the plan's executable, with no shell, in its own folder (the UNIGINE tools read
+        /// "../data" from there).
+        /// </summary>
+        public static Process Launch(StagePlan plan, LoadLevel load, int width, int height)
         {
+            return Process.Start(new ProcessStartInfo(plan.Executable, plan.Spec.Arguments(width, height, load, plan.Seconds))
+            {
+                UseShellExecute = false,
+                WorkingDirectory = Path.GetDirectoryName(plan.Executable)
+            });
+        }
+
+        /// <summary>
+        /// Ends the tool cleanly: asks its window to close, waits, then ends it. Leftover processes
+        /// of the same file name that started with or after it are its own and end too; any
+        /// other process of that name is left alone.
+        /// </summary>
+        public static void CloseClean(BenchmarkSpec spec, Process p)
+        {
+            // Read before the tool ends; unknown, no leftover is ended.
+            DateTime started = DateTime.MaxValue;
             try
             {
                 if (p.HasExited) return;
+                started = p.StartTime;
                 try { p.CloseMainWindow(); } catch { }
                 if (!p.WaitForExit(4000)) { p.Kill(); p.WaitForExit(4000); }
             }
@@ -357,7 +410,7 @@ namespace TorviTec.GpuLab
                 var name = Path.GetFileNameWithoutExtension(p.StartInfo.FileName);
                 if (!name.Equals(me.ProcessName, StringComparison.OrdinalIgnoreCase))
                     foreach (var other in Process.GetProcessesByName(name))
-                        if (other.Id != me.Id) try { other.Kill(); } catch { }
+                        if (other.Id != me.Id) try { if (other.StartTime >= started) other.Kill(); } catch { }
             }
             catch { }
         }

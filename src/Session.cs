@@ -6,6 +6,11 @@ using System.Windows.Forms;
 
 namespace TorviTec.GpuLab
 {
+    /// <summary>How a stage ended; StageResult.StatusText gives the words.</summary>
+    public enum StageStatus { Concluido, FechouAntes, Erro, Pulado, Interrompido, Temperatura, NaoEncontrado }
+
+    public enum Verdict { Aprovado, AprovadoComRessalvas, Reprovado, Incompleto }
+
     // Configuração escolhida na tela inicial.
     public class StagePlan
     {
@@ -21,6 +26,8 @@ namespace TorviTec.GpuLab
         public string Technician = "";
         public string Notes = "";
         public GpuInfo Gpu = new GpuInfo();
+        /// <summary>The card's index among those GPU-Z lists; the session reads that GPU's sensors.</summary>
+        public int GpuIndex;
         public int Width, Height;
         public Rectangle Area;
         public List<StagePlan> Stages = new List<StagePlan>();
@@ -57,6 +64,10 @@ namespace TorviTec.GpuLab
         public DateTime Start, End;
         public double? MaxTemp;
         public string Detail = "";
+        /// <summary>CPU fan speeds read once during a stage with CPU load; null when none.</summary>
+        public double[] CpuFans;
+        /// <summary>The stage's actual time in the laudo's format.</summary>
+        public string Duration { get { return Report.Duration(ActualSeconds); } }
         public string StatusText
         {
             get
