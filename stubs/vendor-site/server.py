@@ -60,8 +60,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         name = urllib.parse.unquote(urllib.parse.urlparse(self.path).path.rstrip("/").rsplit("/", 1)[-1])
         if name in self.listing():
             return self.send_file(name)
-        # Any other page is a download page with one form a file.
-        self.send(("<html><body>" + "".join(
+        # Any other page is a download page with one form a file, the files far apart as the
+        # versions on the real page are (the form is looked for around the file's name).
+        self.send(("<html><body>" + (" " * 3100).join(
             '<div><b>%s</b><form method="post"><input type="hidden" name="id" value="%d"><button>Download</button></form></div>'
             % (html.escape(n), i + 1) for i, n in enumerate(self.listing())) + "</body></html>").encode())
 

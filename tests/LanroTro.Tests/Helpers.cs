@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -66,21 +67,35 @@ namespace TorviTec.GpuLab.Tests
         }
 
         /// <summary>
-        /// Runs body on a thread of its own, as the program's window thread, pumping its messages
-        /// while body waits.
+        /// Runs body on the one thread that serves as the program's window thread in every test
+        /// (Mono's windows hand work back to the thread that made the first one), pumping its
+        /// messages while body waits.
         /// </summary>
         public static void OnUiThread(Action body)
         {
             Exception error = null;
-            var t = new Thread(() =>
+            using (var done = new ManualResetEventSlim())
             {
-                try { body(); }
-                catch (Exception ex) { error = ex; }
-            });
+                Work.Add(() =>
+                {
+                    try { body(); }
+                    catch (Exception ex) { error = ex; }
+                    done.Set();
+                });
+                done.Wait();
+            }
+            if (error != null) throw new Exception("Falha na janela", error);
+        }
+
+        static readonly BlockingCollection<Action> Work = StartUiThread();
+
+        static BlockingCollection<Action> StartUiThread()
+        {
+            var work = new BlockingCollection<Action>();
+            var t = new Thread(() => { foreach (var a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
-            t.Join();
-            if (error != null) throw new Exception("Falha na janela", error);
+            return work;
         }
 
         /// <summary>Processes window messages until done holds, or fails after seconds.</summary>
