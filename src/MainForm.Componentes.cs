@@ -87,7 +87,7 @@ namespace TorviTec.GpuLab
             {
                 // Off the window's thread: the request, the hash check and the setup all take time.
                 string package = await Task.Run(() => installer.DownloadAsync(c, CancellationToken.None));
-                if (c.Kind == PackageKind.ZipWithExe) package = installer.ExtractInner(c, package);
+                if (c.Kind == PackageKind.ZipWithExe) package = await Task.Run(() => installer.ExtractInner(c, package));
                 AppendLog(componentLog, "[" + c.Name + "] Executando o instalador…");
                 int code = await Task.Run(() => installer.RunInstallerAsync(c, package, CancellationToken.None));
                 AppendLog(componentLog, "[" + c.Name + "] Instalador terminou com código " + code + ".");
