@@ -120,31 +120,46 @@ namespace TorviTec.GpuLab.Tests
         }
 
         [Fact]
-        public void LocatedToolShowsAndImportChecksTheHash()
+        public void LocateAndImportThroughTheWindow()
         {
-            string tool = Path.Combine(Helpers.Stubs, "stress-tool");
-            File.WriteAllText(AppInfo.SettingsFile, "path.furmark=" + tool + "\n");
-            Helpers.OnUiThread(() =>
-            {
-                using (var f = new MainForm())
-                {
-                    var row = Helpers.Find<ListView>(f, l => l.Columns.Count > 3).Items.Cast<ListViewItem>().First(i => i.Text.StartsWith("FurMark"));
-                    Assert.Equal(tool, row.SubItems[3].Text);
-                }
-            });
-
-            string dir = Helpers.TempDir();
-            var c = new Component { Id = "furmark", Name = "FurMark", FileName = "lanrotro-import-test.exe", Sha256 = Installer256(Installer(dir, "certo.exe")) };
+            string tool = Path.Combine(Helpers.Stubs, "stress-tool"), dir = Helpers.TempDir();
+            string good = Installer256(Installer(dir, "certo.exe"));
             Installer(dir, "outro.exe");
-            var installer = new TorviTec.GpuLab.Installer();
-            string log = "";
-            installer.Log += m => log += m + "\n";
-            Assert.False(installer.ImportManual(c, Path.Combine(dir, "outro.exe")));
-            Has(log, "não confere com a versão esperada (SHA-256");
-            Assert.False(File.Exists(installer.CachedPath(c)));
-            Assert.True(installer.ImportManual(c, Path.Combine(dir, "certo.exe")));
-            Assert.Equal(c.Sha256, Sha256(installer.CachedPath(c)));
-            File.Delete(installer.CachedPath(c));
+            string ini = Path.Combine(AppInfo.ExecutableDirectory, "componentes.ini");
+            File.WriteAllText(ini, "furmark.sha256=" + good + "\n");
+            File.WriteAllText(AppInfo.SettingsFile, "");
+            string cached = Path.Combine(AppInfo.CacheDirectory, Catalog.Create().First(c => c.Id == "furmark").FileName);
+            File.Delete(cached);
+            try
+            {
+                Helpers.OnUiThread(() =>
+                {
+                    using (var f = new MainForm())
+                    {
+                        f.Show();
+                        f.SelectPageForCapture("componentes");
+                        Helpers.DismissDialogs(f, tool, Path.Combine(dir, "outro.exe"), Path.Combine(dir, "certo.exe"));
+                        var list = Helpers.Find<ListView>(f, l => l.Columns.Count > 3);
+                        var log = Helpers.Find<TextBox>(f, t => t.Multiline && t.Parent == list.Parent);
+                        list.Items.Cast<ListViewItem>().First(i => i.Text.StartsWith("FurMark")).Selected = true;
+
+                        Helpers.Click(f, "Localizar programa…");
+                        Helpers.PumpUntil(() => list.Items.Cast<ListViewItem>().Any(i => i.SubItems[3].Text == tool), 20, "localizar");
+                        Helpers.Click(f, "Importar arquivo…");
+                        Helpers.PumpUntil(() => log.Text.Contains("não confere com a versão esperada (SHA-256"), 20, "recusar o arquivo errado");
+                        Assert.False(File.Exists(cached));
+                        Helpers.Click(f, "Importar arquivo…");
+                        Helpers.PumpUntil(() => log.Text.Contains("Arquivo importado e validado"), 20, "importar");
+                    }
+                });
+                Assert.Contains("path.furmark=" + tool, File.ReadAllText(AppInfo.SettingsFile));
+                Assert.Equal(good, Sha256(cached));
+            }
+            finally
+            {
+                File.Delete(ini);
+                File.Delete(cached);
+            }
         }
     }
 }

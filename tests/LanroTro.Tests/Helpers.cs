@@ -111,17 +111,26 @@ namespace TorviTec.GpuLab.Tests
         }
 
         /// <summary>
-        /// Closes every message the window shows from now on, noting its text (Mono's message box
-        /// keeps it in a field of its own).
+        /// Answers every dialog the window shows from now on: a file dialog gets the next of files
+        /// and Open; a message is closed, its text noted (Mono's message box keeps it in a field
+        /// of its own).
         /// </summary>
-        public static List<string> DismissDialogs(Form main)
+        public static List<string> DismissDialogs(Form main, params string[] files)
         {
             var texts = new List<string>();
+            var answers = new Queue<string>(files);
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
             {
                 foreach (var d in Application.OpenForms.Cast<Form>().Where(x => x != main).ToList())
                 {
+                    var open = Find<Button>(d, b => b.Text == "Open");
+                    if (open != null)
+                    {
+                        Find<ComboBox>(d, c => c.Text == "").Text = answers.Dequeue();
+                        open.PerformClick();
+                        continue;
+                    }
                     var field = d.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
                     texts.Add(field != null ? (string)field.GetValue(d) : d.Text);
                     d.Close();
