@@ -99,15 +99,10 @@ namespace TorviTec.GpuLab
             Add(page, log, 580, 222, 500, 440);
         }
 
-        Component CatalogEntry(string id)
-        {
-            return Catalog.Create().FirstOrDefault(c => c.Id == id);
-        }
-
         /// <summary>The path ComponentLocator finds for the catalog component of that Id, or null.</summary>
         string Locate(string id)
         {
-            var c = CatalogEntry(id);
+            var c = Catalog.Create().FirstOrDefault(x => x.Id == id);
             return c == null ? null : locator.Find(c);
         }
 
