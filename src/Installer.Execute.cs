@@ -48,8 +48,11 @@ namespace TorviTec.GpuLab
             psi.WindowStyle = ProcessWindowStyle.Hidden;
 
             using (var proc = Process.Start(psi))
+            // Cancelling ends the installer, which also ends the wait.
+            using (ct.Register(() => { try { proc.Kill(); } catch { } }))
             {
                 await Task.Run(new Action(proc.WaitForExit), ct);
+                ct.ThrowIfCancellationRequested();
                 return proc.ExitCode;
             }
         }

@@ -185,6 +185,7 @@ namespace TorviTec.GpuLab
             // A maximum of 0 means no positive reading arrived, so it is reported as null.
             sta.MaxTemp = maxTemp > 0 ? (double?)maxTemp : null;
             if (exited) sta.ExitCode = SafeExitCode(p);
+            p.Dispose();
             // The stage is FechouAntes only when the tool exited on its own with more than a
             // second left. Example: a 600 s plan that exits at 598 s is FechouAntes, and one that
             // exits at 599 s is Concluido.
@@ -410,7 +411,7 @@ namespace TorviTec.GpuLab
                 var name = Path.GetFileNameWithoutExtension(p.StartInfo.FileName);
                 if (!name.Equals(me.ProcessName, StringComparison.OrdinalIgnoreCase))
                     foreach (var other in Process.GetProcessesByName(name))
-                        if (other.Id != me.Id) try { if (other.StartTime >= started) other.Kill(); } catch { }
+                        using (other) if (other.Id != me.Id) try { if (other.StartTime >= started) other.Kill(); } catch { }
             }
             catch { }
         }

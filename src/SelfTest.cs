@@ -98,7 +98,7 @@ namespace TorviTec.GpuLab
             Check(ComponentLocator.FirstExisting(Path.Combine(root, "bin"), new[] { Path.Combine("bin", "heaven.exe") }) != null, "acha mesmo quando o registro aponta para a pasta bin");
             Check(ComponentLocator.FirstExisting(Path.Combine(root, "não-existe"), new[] { "x.exe" }) == null, "pasta inexistente retorna nulo");
             Directory.Delete(root, true);
-            var fmSpec = new Component { Executables = new[] { "furmark.exe" } };
+            var fmSpec = Catalog.Create().First(c => c.Id == "furmark");
             Check(!fmSpec.Executables.Any(e => e.IndexOf("GUI", StringComparison.OrdinalIgnoreCase) >= 0),
                 "FurMark usa o renderizador furmark.exe, não a interface");
 
@@ -110,8 +110,8 @@ namespace TorviTec.GpuLab
                           "<subvendor>ASUS</subvendor><numshadersunified>3584</numshadersunified></card></gpuz_dump>";
             var gpus = GpuInfo.ParseGpuZDump(dump);
             Check(gpus.Count == 1 && gpus[0].Name == "NVIDIA GeForce RTX 3060", "nome da placa");
-            Check(gpus[0].Memory == "12288 MB GDDR6 (Micron)", "memória com tamanho e tipo");
-            Check(gpus[0].Bios == "94.06.2F.00.9A" && gpus[0].Driver == "32.0.15.6094" && gpus[0].Shaders == "3584", "BIOS, driver e shaders");
+            Check(gpus.Count > 0 && gpus[0].Memory == "12288 MB GDDR6 (Micron)", "memória com tamanho e tipo");
+            Check(gpus.Count > 0 && gpus[0].Bios == "94.06.2F.00.9A" && gpus[0].Driver == "32.0.15.6094" && gpus[0].Shaders == "3584", "BIOS, driver e shaders");
             // Tag names are matched case-insensitively, and each card element yields one entry.
             var two = GpuInfo.ParseGpuZDump("<gpuz_dump><card><CardName>A</CardName></card><card><CardName>B</CardName></card></gpuz_dump>");
             Check(two.Count == 2 && two[1].Name == "B", "duas placas e tags com maiusculas");
@@ -127,9 +127,9 @@ namespace TorviTec.GpuLab
                 T("Power", "%", 101, 0), T("CPU temperature", "°C", 55, 0));
             var s = AfterburnerReader.Parse(synth, 0);
             Check(s != null && s.Temperature == 67, "temperatura da GPU 1 (ignora GPU 2)");
-            Check(s.CoreClock == 1875 && s.MemoryClock == 7000 && s.Usage == 99, "clocks e uso");
-            Check(s.FanPercent == 62 && s.FanRpm == 2100, "ventoinha % e RPM");
-            Check(s.Power == 218 && s.PowerPercent == 101, "consumo em W e em % separados");
+            Check(s != null && s.CoreClock == 1875 && s.MemoryClock == 7000 && s.Usage == 99, "clocks e uso");
+            Check(s != null && s.FanPercent == 62 && s.FanRpm == 2100, "ventoinha % e RPM");
+            Check(s != null && s.Power == 218 && s.PowerPercent == 101, "consumo em W e em % separados");
             var gpu1 = AfterburnerReader.Parse(synth, 1);
             Check(gpu1 != null && gpu1.Temperature == 45, "seleciona a segunda GPU");
             var closed = (byte[])synth.Clone();

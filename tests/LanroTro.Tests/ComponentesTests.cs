@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -117,6 +118,20 @@ namespace TorviTec.GpuLab.Tests
                 foreach (var id in new[] { "furmark", "gpuz", "afterburner" }) File.Delete(Cached(id));
                 if (Directory.Exists(Path.ChangeExtension(Cached("afterburner"), null))) Directory.Delete(Path.ChangeExtension(Cached("afterburner"), null), true);
             }
+        }
+
+        [Fact]
+        public void CancellingEndsARunningInstaller()
+        {
+            // A setup that would run for a minute; its shell's id is written beside it.
+            string setup = Path.Combine(Helpers.TempDir(), "setup.exe");
+            File.WriteAllText(setup, "#!/bin/sh\necho $$ > \"$0.pid\"\nexec sleep 60\n");
+            Process.Start("chmod", "+x " + setup).WaitForExit();
+            var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+            var run = new Installer().RunInstallerAsync(Catalog.Create().First(c => c.Id == "furmark"), setup, cancel.Token);
+            Assert.True(((IAsyncResult)run).AsyncWaitHandle.WaitOne(15000), "a espera não terminou com o cancelamento");
+            Assert.True(run.IsCanceled);
+            Assert.Throws<ArgumentException>(() => Process.GetProcessById(int.Parse(File.ReadAllText(setup + ".pid"))));
         }
 
         [Fact]
