@@ -172,7 +172,7 @@ namespace TorviTec.GpuLab
             // itself.
             bool exited = p.HasExited;
             // Encerramento limpo
-            try { if (plan.Executable != null) StressRunner.CloseClean(plan.Spec, p); } catch { }
+            try { StressRunner.CloseClean(plan.Spec, p); } catch { }
             bool cancelled = ct.IsCancellationRequested;
             bool skipped = skipRequested;
             // Cleared here so a skip ends only the current stage.
