@@ -23,12 +23,12 @@ namespace TorviTec.GpuLab
         // Construída a partir da resolução e da carga escolhidas na tela.
         public Func<int, int, LoadLevel, int, string> Arguments;
         /// <summary>When the runner first places the tool's window; unset, as soon as it may.</summary>
-        public Movement ArgsMovement;
+        public WindowPlacement Placement;
         /// <summary>The tool also loads the CPU, so the stage records the CPU fans.</summary>
         public bool HasCpu;
     }
 
-    public struct Movement
+    public struct WindowPlacement
     {
         public double FocusAfterSeconds;
     }

@@ -59,8 +59,8 @@ namespace TorviTec.GpuLab
                 {
                     if (ct.IsCancellationRequested) return Finish(result, true);
                     StageChanged(plan.Spec.Name, cycle, cfg.Cycles);
-                    var sta = await RunStageAsync(cfg, plan, cycle, size, result, ct);
-                    elapsedTotal += sta.ActualSeconds;
+                    var stage = await RunStageAsync(cfg, plan, cycle, size, result, ct);
+                    elapsedTotal += stage.ActualSeconds;
                     Progress(Math.Min(1.0, elapsedTotal / Math.Max(1, cfg.TotalSeconds)));
                     if (ct.IsCancellationRequested) return Finish(result, true);
                     // A cooldown follows every stage except the last stage of the last cycle. The
@@ -88,41 +88,41 @@ namespace TorviTec.GpuLab
         private async Task<StageResult> RunStageAsync(SessionConfig cfg, StagePlan plan,
             int cycle, Size size, SessionResult result, CancellationToken ct)
         {
-            var sta = new StageResult { Cycle = cycle, Name = plan.Spec.Name,
+            var stage = new StageResult { Cycle = cycle, Name = plan.Spec.Name,
                 PlannedSeconds = plan.Seconds };
             if (plan.Executable == null)
             {
                 // Not installed: recorded and skipped, nothing is started.
-                sta.Status = StageStatus.NaoEncontrado;
+                stage.Status = StageStatus.NaoEncontrado;
                 Log(plan.Spec.Name + ": programa não encontrado, etapa ignorada.");
-                result.Stages.Add(sta);
-                return sta;
+                result.Stages.Add(stage);
+                return stage;
             }
             Process p;
             try
             {
                 p = StressRunner.Launch(plan, cfg.Load, size.Width, size.Height);
-                sta.Executable = p.StartInfo.FileName;
-                sta.Arguments = p.StartInfo.Arguments;
+                stage.Executable = p.StartInfo.FileName;
+                stage.Arguments = p.StartInfo.Arguments;
             }
             catch (Exception ex)
             {
                 // A launch failure is recorded and the session moves on to the next stage.
                 // ActualSeconds stays 0, so progress does not advance.
-                sta.Status = StageStatus.Erro;
-                sta.Detail = ex.Message;
+                stage.Status = StageStatus.Erro;
+                stage.Detail = ex.Message;
                 Log("ERRO ao iniciar " + plan.Spec.Name + ": " + ex.Message);
-                result.Stages.Add(sta);
-                return sta;
+                result.Stages.Add(stage);
+                return stage;
             }
 
-            sta.Start = DateTime.Now;
+            stage.Start = DateTime.Now;
             var sw = Stopwatch.StartNew();
             bool placed = false;
             // Sets when the first placement attempt happens, clamped to at least 1 s and at most a
             // third of the stage. Example: FocusAfterSeconds 10 gives 10 for a 600 s stage and 4
             // for a 12 s stage.
-            double moveAt = Math.Min(Math.Max(1, plan.Spec.ArgsMovement.FocusAfterSeconds),
+            double moveAt = Math.Min(Math.Max(1, plan.Spec.Placement.FocusAfterSeconds),
                                      Math.Max(1, plan.Seconds / 3.0));
             double maxTemp = 0;
             bool hot = false;
@@ -155,8 +155,8 @@ namespace TorviTec.GpuLab
                 }
 
                 // CPU fans are read once, on the fourth second, and only for stages with CPU load.
-                if (plan.Spec.HasCpu && sta.CpuFans == null && s == 3)
-                    sta.CpuFans = CpuFanReader.Read();
+                if (plan.Spec.HasCpu && stage.CpuFans == null && s == 3)
+                    stage.CpuFans = CpuFanReader.Read();
 
                 // elapsedTotal advances only after the stage returns, so the seconds within the
                 // stage are added here.
@@ -177,28 +177,28 @@ namespace TorviTec.GpuLab
             bool skipped = skipRequested;
             // Cleared here so a skip ends only the current stage.
             skipRequested = false;
-            sta.ActualSeconds = (int)Math.Round(sw.Elapsed.TotalSeconds);
+            stage.ActualSeconds = Math.Round(sw.Elapsed.TotalSeconds);
             // Capped at the plan so loop overhead cannot push total progress past the planned
             // time.
-            if (sta.ActualSeconds > plan.Seconds) sta.ActualSeconds = plan.Seconds;
-            sta.End = DateTime.Now;
+            if (stage.ActualSeconds > plan.Seconds) stage.ActualSeconds = plan.Seconds;
+            stage.End = DateTime.Now;
             // A maximum of 0 means no positive reading arrived, so it is reported as null.
-            sta.MaxTemp = maxTemp > 0 ? (double?)maxTemp : null;
-            if (exited) sta.ExitCode = SafeExitCode(p);
+            stage.MaxTemp = maxTemp > 0 ? (double?)maxTemp : null;
+            if (exited) stage.ExitCode = SafeExitCode(p);
             p.Dispose();
             // The stage is FechouAntes only when the tool exited on its own with more than a
             // second left. Example: a 600 s plan that exits at 598 s is FechouAntes, and one that
             // exits at 599 s is Concluido.
-            sta.Status = cancelled ? StageStatus.Interrompido : hot ? StageStatus.Temperatura :
+            stage.Status = cancelled ? StageStatus.Interrompido : hot ? StageStatus.Temperatura :
                          skipped ? StageStatus.Pulado :
-                         (exited && !skipped && (int)Math.Round(sw.Elapsed.TotalSeconds) < plan.Seconds - 1)
+                         (exited && !skipped && Math.Round(sw.Elapsed.TotalSeconds) < plan.Seconds - 1)
                          ? StageStatus.FechouAntes : StageStatus.Concluido;
-            if (sta.Status == StageStatus.FechouAntes)
-                sta.Detail = "Código de saída " + ExitText(sta.ExitCode);
+            if (stage.Status == StageStatus.FechouAntes)
+                stage.Detail = "Código de saída " + ExitText(stage.ExitCode);
             if (!cancelled)
-                Log(plan.Spec.Name + " concluído em " + sta.Duration);
-            result.Stages.Add(sta);
-            return sta;
+                Log(plan.Spec.Name + " concluído em " + stage.Duration);
+            result.Stages.Add(stage);
+            return stage;
         }
 
         private async Task CooldownAsync(SessionConfig cfg, SessionResult result,
@@ -349,7 +349,6 @@ namespace TorviTec.GpuLab
             catch { return true; }
         }
 
-        // -------------------------------------------------------- Controles
         /// <summary>Código de saída da ferramenta com linguagem de técnico. </summary>
         public static string ExitText(int? code)
         {
