@@ -29,7 +29,7 @@ namespace TorviTec.GpuLab
         };
 
         private const string UserAgent =
-            "Mozilla/5.0 (Windows NT 10.0; Win64; x64) LanroTro/1.0.1";
+            "Mozilla/5.0 (Windows NT 10.0; Win64; x64) " + AppInfo.Name + "/" + AppInfo.Version;
 
         public event Action<string> Log = _ => { };
         public event Action<string, int> Progress = (_, __) => { };

@@ -48,7 +48,7 @@ namespace TorviTec.GpuLab
             {
                 if (!created)
                 {
-                    MessageBox.Show("O LanroTro já está aberto.", "LanroTro");
+                    MessageBox.Show("O " + AppInfo.Name + " já está aberto.", AppInfo.Name);
                     return 1;
                 }
                 Application.Run(new MainForm());
@@ -62,7 +62,7 @@ namespace TorviTec.GpuLab
             try { File.AppendAllText(Path.Combine(AppInfo.LogDirectory, "erros.log"), DateTime.Now + "  " + ex + "\r\n"); }
             catch (Exception) { }
             MessageBox.Show("Ocorreu um erro inesperado:\n\n" + (ex == null ? "desconhecido" : ex.Message) +
-                "\n\nDetalhes em " + AppInfo.LogDirectory, "LanroTro", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                "\n\nDetalhes em " + AppInfo.LogDirectory, AppInfo.Name, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         /// <summary>Auto-captura das páginas em PNG.</summary>

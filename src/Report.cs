@@ -248,7 +248,7 @@ footer{margin-top:30px;padding-top:12px;border-top:1px solid var(--line);font-si
             }
 
             sb.Append("<div class='sign'><div>Técnico responsável").Append(cfg.Technician.Length > 0 ? ": " + H(cfg.Technician) : "").Append("</div><div>Cliente</div></div>");
-            sb.Append("<footer>Laudo gerado pelo ").Append("LanroTro").Append(" ").Append("1.0.1")
+            sb.Append("<footer>Laudo gerado pelo ").Append(AppInfo.Name).Append(" ").Append(AppInfo.Version)
               .Append(". Os testes usam programas de terceiros (UNIGINE, Geeks3D, Tellusim, TechPowerUp, MSI), cada um sob sua própria licença. ")
               .Append("Este laudo registra o comportamento da placa nas condições acima e não substitui a garantia do fabricante.</footer>");
             sb.Append("</div></body></html>");

@@ -69,7 +69,7 @@ namespace TorviTec.GpuLab
         /// </summary>
         public void Save()
         {
-            var sb = new StringBuilder("# LanroTro\r\n");
+            var sb = new StringBuilder("# " + AppInfo.Name + "\r\n");
             foreach (var kv in values) sb.Append(kv.Key).Append('=').Append(kv.Value).Append("\r\n");
             File.WriteAllText(path, sb.ToString(), Encoding.UTF8);
         }
