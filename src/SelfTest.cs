@@ -61,7 +61,7 @@ namespace TorviTec.GpuLab
             Section("Verificação de arquivo baixado");
             string html = Path.GetTempFileName();
             File.WriteAllText(html, "<html>" + new string('x', 5000) + "</html>");
-            Check(!Installer.Verify(catalog[0], html, out string how2), "página HTML nunca passa como instalador");
+            Check(!Installer.Verify(catalog[0], html, out _), "página HTML nunca passa como instalador");
             var noHash = new Component { Id = "x", Name = "x" };
             Check(!Installer.Verify(noHash, html, out _), "sem hash: HTML rejeitado pelo tipo");
             string exe = Path.GetTempFileName();
@@ -98,8 +98,8 @@ namespace TorviTec.GpuLab
             Check(ComponentLocator.FirstExisting(Path.Combine(root, "bin"), new[] { Path.Combine("bin", "heaven.exe") }) != null, "acha mesmo quando o registro aponta para a pasta bin");
             Check(ComponentLocator.FirstExisting(Path.Combine(root, "não-existe"), new[] { "x.exe" }) == null, "pasta inexistente retorna nulo");
             Directory.Delete(root, true);
-            var fmSpec = Catalog.Create().First(c => c.Id == "furmark");
-            Check(!fmSpec.Executables.Any(e => e.IndexOf("GUI", StringComparison.OrdinalIgnoreCase) >= 0),
+            var furmark = Catalog.Create().First(c => c.Id == "furmark");
+            Check(!furmark.Executables.Any(e => e.IndexOf("GUI", StringComparison.OrdinalIgnoreCase) >= 0),
                 "FurMark usa o renderizador furmark.exe, não a interface");
 
             Section("GPU-Z -dump");
