@@ -42,7 +42,7 @@ namespace TorviTec.GpuLab
             for (int c = 1; c <= 2; c++)
                 foreach (var plan in cfg.Stages)
                 {
-                    var ss = t;
+                    var stageStart = t;
                     double target = plan.Spec.Id == "furmark" ? 76 : 71;
                     double max = 0;
                     // One sample every 3 s, so a 600 s stage gives 200 samples.
@@ -73,7 +73,7 @@ namespace TorviTec.GpuLab
                     {
                         Cycle = c, Name = plan.Spec.Name, PlannedSeconds = plan.Seconds,
                         ActualSeconds = plan.Seconds, Status = StageStatus.Concluido,
-                        Start = ss, End = t, MaxTemp = max
+                        Start = stageStart, End = t, MaxTemp = max
                     });
                     // Resfriamento
                     for (int s = 0; s < cfg.CooldownSeconds; s += 3)
