@@ -191,7 +191,7 @@ namespace TorviTec.GpuLab
             // exits at 599 s is Concluido.
             stage.Status = cancelled ? StageStatus.Interrompido : hot ? StageStatus.Temperatura :
                          skipped ? StageStatus.Pulado :
-                         (exited && !skipped && Math.Round(sw.Elapsed.TotalSeconds) < plan.Seconds - 1)
+                         (exited && stage.ActualSeconds < plan.Seconds - 1)
                          ? StageStatus.FechouAntes : StageStatus.Concluido;
             if (stage.Status == StageStatus.FechouAntes)
                 stage.Detail = "Código de saída " + ExitText(stage.ExitCode);
